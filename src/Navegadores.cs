@@ -365,7 +365,7 @@ namespace MonitorPC
         /// Medir adds to a.Bytes and a.Arquivos instead of resetting them. Measuring the same
         /// AlvoNav twice would double its totals. A missing path adds nothing.
         /// </summary>
-        private static void Medir(string caminho, AlvoNav a)
+        internal static void Medir(string caminho, AlvoNav a)
         {
             try
             {
@@ -431,48 +431,7 @@ namespace MonitorPC
 
                 Tarefa.Log("");
                 Tarefa.Log("=== " + a.Navegador + " (" + a.Perfil + ") — " + a.Rotulo + " ===");
-                foreach (string c in a.Caminhos)
-                {
-                    if (File.Exists(c))
-                    {
-                        // A single file is handled the same way as a file inside a folder: size
-                        // first, then delete, and a failure counts as pulados.
-                        try { long t = new FileInfo(c).Length; File.Delete(c); liberado += t; apagados++; }
-                        catch { pulados++; }
-                        continue;
-                    }
-                    if (!Directory.Exists(c)) continue;
-
-                    var pilha = new Stack<string>(); pilha.Push(c);
-                    var pastas = new List<string>();
-                    // All folders are collected before any file is deleted, so each folder's files
-                    // can be deleted in one pass. A subfolder that cannot be listed is skipped
-                    // along with everything below it.
-                    while (pilha.Count > 0) { string d = pilha.Pop(); pastas.Add(d); try { foreach (string s in Directory.GetDirectories(d)) pilha.Push(s); } catch { } }
-                    foreach (string d in pastas)
-                    {
-                        try
-                        {
-                            foreach (string f in Directory.GetFiles(d))
-                            {
-                                // The size is read before deleting, so liberado and apagados count
-                                // only files that were actually removed. The read-only flag is
-                                // cleared first because read-only files would otherwise fail to
-                                // delete. Any failure, usually a file the browser still holds
-                                // open, counts as pulados.
-                                try { FileInfo fi = new FileInfo(f); long t = fi.Length; if (fi.IsReadOnly) fi.IsReadOnly = false; fi.Delete(); liberado += t; apagados++; }
-                                catch { pulados++; }
-                            }
-                        }
-                        catch { }
-                    }
-                    // Folders are removed deepest first, because every child was added to the list
-                    // after its parent. Index 0 is the target folder itself and is never removed.
-                    // Only folders left with no files and no subfolders are removed, so anything
-                    // that could not be deleted keeps its parent folders.
-                    for (int i = pastas.Count - 1; i >= 1; i--)
-                        try { if (Directory.GetFiles(pastas[i]).Length == 0 && Directory.GetDirectories(pastas[i]).Length == 0) Directory.Delete(pastas[i]); } catch { }
-                }
+                foreach (string c in a.Caminhos) Apagar(c, ref liberado, ref apagados, ref pulados);
                 Tarefa.Log("Parcial: " + Ferramentas.Tam(liberado));
             }
 
@@ -509,6 +468,53 @@ namespace MonitorPC
                 J.PN("liberadoBytes", liberado), J.PN("apagados", apagados), J.PN("pulados", pulados),
                 J.PB("reaberto", fechar),
                 J.PS("resumo", "Navegadores: " + Ferramentas.Tam(liberado) + " liberados em " + apagados + " arquivos." + (fechar ? " O navegador foi reaberto." : "")));
+        }
+
+        /// <summary>
+        /// Apaga um arquivo ou o conteúdo de uma pasta (a pasta em si fica), somando o que saiu e
+        /// o que ficou em uso.
+        /// </summary>
+        internal static void Apagar(string c, ref long liberado, ref int apagados, ref int pulados)
+        {
+            if (File.Exists(c))
+            {
+                // A single file is handled the same way as a file inside a folder: size
+                // first, then delete, and a failure counts as pulados.
+                try { long t = new FileInfo(c).Length; File.Delete(c); liberado += t; apagados++; }
+                catch { pulados++; }
+                return;
+            }
+            if (!Directory.Exists(c)) return;
+
+            var pilha = new Stack<string>(); pilha.Push(c);
+            var pastas = new List<string>();
+            // All folders are collected before any file is deleted, so each folder's files
+            // can be deleted in one pass. A subfolder that cannot be listed is skipped
+            // along with everything below it.
+            while (pilha.Count > 0) { string d = pilha.Pop(); pastas.Add(d); try { foreach (string s in Directory.GetDirectories(d)) pilha.Push(s); } catch { } }
+            foreach (string d in pastas)
+            {
+                try
+                {
+                    foreach (string f in Directory.GetFiles(d))
+                    {
+                        // The size is read before deleting, so liberado and apagados count
+                        // only files that were actually removed. The read-only flag is
+                        // cleared first because read-only files would otherwise fail to
+                        // delete. Any failure, usually a file the browser still holds
+                        // open, counts as pulados.
+                        try { FileInfo fi = new FileInfo(f); long t = fi.Length; if (fi.IsReadOnly) fi.IsReadOnly = false; fi.Delete(); liberado += t; apagados++; }
+                        catch { pulados++; }
+                    }
+                }
+                catch { }
+            }
+            // Folders are removed deepest first, because every child was added to the list
+            // after its parent. Index 0 is the target folder itself and is never removed.
+            // Only folders left with no files and no subfolders are removed, so anything
+            // that could not be deleted keeps its parent folders.
+            for (int i = pastas.Count - 1; i >= 1; i--)
+                try { if (Directory.GetFiles(pastas[i]).Length == 0 && Directory.GetDirectories(pastas[i]).Length == 0) Directory.Delete(pastas[i]); } catch { }
         }
 
         // navegador -> caminho do exe, anotado para reabrir depois de limpar

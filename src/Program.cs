@@ -16,7 +16,7 @@ namespace MonitorPC
         public const string Edicao = "pro";
         public const string Nome = "MonitorPC Remoto";
         public const string Sufixo = "_remoto";
-        const string MUTEX = "Global\\MonitorPC_Painel_v2" + Sufixo;
+        internal const string MUTEX = "Global\\MonitorPC_Painel_v2" + Sufixo;
         public static Coletor Col;
         public static int Port = 0;
         public static bool IsAdmin = false;
@@ -171,6 +171,8 @@ namespace MonitorPC
             Remoto.PrepararUI();
 
             Agente.Iniciar();
+
+            MontarBandeja();
 
             // Runs a message loop with no main form; it only returns after Application.Exit, and
             // the cleanup below then runs.

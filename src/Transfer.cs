@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Comum;
+using Jw = MonitorPC.J;
 
 namespace MonitorPC
 {

@@ -1,0 +1,6 @@
+namespace MonitorPC
+{
+    internal class UpdateVisitor
+    {
+    }
+}
