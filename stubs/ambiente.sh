@@ -1,0 +1,13 @@
+# Ambiente para rodar o MonitorPC fora do Windows com os substitutos (stand-ins) de stubs/.
+# Uso: . stubs/ambiente.sh   (a partir da raiz do repositório)
+STUBS="$(cd "$(dirname "${BASH_SOURCE:-$0}")" && pwd)"
+export PATH="$STUBS/bin:$PATH"                              # comandos do Windows
+export MONO_IOMAP=all                                       # caminhos com barra invertida
+export MONITORPC_SENSORES="$STUBS/amostra/sensores.txt"     # substituto do LibreHardwareMonitor
+export MONITORPC_WMI="$STUBS/amostra/wmi.txt"               # substituto do WMI
+export MONITORPC_SAIDAS="$STUBS/amostra/saidas"             # o que os comandos do Windows imprimem
+export MONITORPC_TEMP="${MONITORPC_TEMP:-/tmp/monitorpc}"
+export MONO_EVENTLOG_TYPE="local:$MONITORPC_TEMP/eventos"   # EventLog do Mono
+export MONITORPC_DADOS="$MONITORPC_TEMP/dados"              # pasta de dados gerenciada
+export MONITORPC_INSTALACAO="$MONITORPC_TEMP/instalado"     # onde o instalador copia o programa
+mkdir -p "$MONITORPC_TEMP/eventos" "$MONITORPC_DADOS"
