@@ -339,7 +339,7 @@ namespace MonitorPC
             }
             if (passos > 1) Tarefa.Progresso = 100;
             Tarefa.Resultado = J.Obj(J.PS("tipo", "comando"), J.PS("acao", tipo), J.PN("codigo", codigo), J.PB("ok", codigo == 0 && !Tarefa.Cancelada),
-                J.PS("resumo", titulo + (codigo == 0 ? ": concluído." : ": terminou com código " + codigo + ".")));
+                J.PS("resumo", titulo + (codigo == 0 ? " — concluído." : " — terminou com código " + codigo + ".")));
         }
 
         public static void Otimizar(string vol) { Comando("disco_otimizar", "Otimização do disco " + vol, "defrag", vol + " /O /U /V"); }

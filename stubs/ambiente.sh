@@ -10,4 +10,10 @@ export MONITORPC_TEMP="${MONITORPC_TEMP:-/tmp/monitorpc}"
 export MONO_EVENTLOG_TYPE="local:$MONITORPC_TEMP/eventos"   # EventLog do Mono
 export MONITORPC_DADOS="$MONITORPC_TEMP/dados"              # pasta de dados gerenciada
 export MONITORPC_INSTALACAO="$MONITORPC_TEMP/instalado"     # onde o instalador copia o programa
-mkdir -p "$MONITORPC_TEMP/eventos" "$MONITORPC_DADOS"
+export MONO_REGISTRY_PATH="$MONITORPC_TEMP/registro"        # HKEY_LOCAL_MACHINE (cópia da amostra)
+export SystemRoot="$MONITORPC_TEMP/windows"                 # pasta do Windows
+export XDG_DATA_HOME="$MONITORPC_TEMP/local"                 # AppData\Local (perfis de navegador)
+export XDG_CONFIG_HOME="$MONITORPC_TEMP/roaming"            # AppData\Roaming
+export TMPDIR="$MONITORPC_TEMP/temp"                        # temporários do usuário (a limpeza apaga)
+mkdir -p "$MONITORPC_TEMP/eventos" "$MONITORPC_DADOS" "$TMPDIR" "$SystemRoot/Temp" "$MONO_REGISTRY_PATH"
+cp -rn "$STUBS/amostra/registro/." "$MONO_REGISTRY_PATH/"
