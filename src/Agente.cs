@@ -58,8 +58,8 @@ namespace MonitorPC
             Estado = "conectado"; UltimoErro = null;
             var resp = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(r));
             object lista;
-            if (resp == null || !resp.TryGetValue("comandos", out lista) || !(lista is object[])) return;
-            foreach (object o in (object[])lista)
+            if (resp == null || !resp.TryGetValue("comandos", out lista) || !(lista is System.Collections.ICollection)) return;
+            foreach (object o in (System.Collections.ICollection)lista)
             {
                 var cmd = o as Dictionary<string, object>;
                 if (cmd == null) continue;

@@ -15,7 +15,8 @@ namespace MonitorPC
         public static void PrepararUI()
         {
             _ui = new Control();
-            _ui.CreateControl();
+            // Ler Handle cria a janela nesta thread (CreateControl não cria em controle invisível).
+            IntPtr criado = _ui.Handle;
         }
 
         public static object RodarNaUI(Delegate d, object[] args)
@@ -46,6 +47,7 @@ namespace MonitorPC
         {
             if (!Ativo) return;
             Ativo = false;
+            Modo = Tecnico = null;
             Program.Balao("Suporte remoto", motivo);
         }
     }

@@ -14,6 +14,7 @@ export MONO_REGISTRY_PATH="$MONITORPC_TEMP/registro"        # HKEY_LOCAL_MACHINE
 export SystemRoot="$MONITORPC_TEMP/windows"                 # pasta do Windows
 export XDG_DATA_HOME="$MONITORPC_TEMP/local"                 # AppData\Local (perfis de navegador)
 export XDG_CONFIG_HOME="$MONITORPC_TEMP/roaming"            # AppData\Roaming
+export XDG_DESKTOP_DIR="$MONITORPC_TEMP/desktop"            # Área de Trabalho (arquivos do suporte)
 export TMPDIR="$MONITORPC_TEMP/temp"                        # temporários do usuário (a limpeza apaga)
 mkdir -p "$MONITORPC_TEMP/eventos" "$MONITORPC_DADOS" "$TMPDIR" "$SystemRoot/Temp" "$MONO_REGISTRY_PATH"
 cp -rn "$STUBS/amostra/registro/." "$MONO_REGISTRY_PATH/"
