@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MonitorPC;
 using Xunit;
@@ -19,6 +20,12 @@ namespace MonitorPC.Tests
         static Apoio()
         {
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + NovaPasta());
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NovaPasta());
+            Environment.SetEnvironmentVariable("SystemRoot", NovaPasta());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", NovaPasta());
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaPasta());
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", NovaPasta());
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Raiz, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Program.PastaDados = NovaPasta();
         }
 
@@ -29,6 +36,25 @@ namespace MonitorPC.Tests
             string p = Path.Combine(Path.GetTempPath(), "monitorpc-teste-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(p);
             return p;
+        }
+
+        // Começa uma ferramenta pelo painel e espera ela terminar; devolve o estado da tarefa.
+        public static dynamic Ferramenta(string consulta)
+        {
+            dynamic r = Json(Get("/api/ferramentas", consulta));
+            Assert.True(r["ok"], (string)r["erro"]);
+            for (int i = 0; i < 300 && Tarefa.Rodando; i++) System.Threading.Thread.Sleep(50);
+            return Json(Tarefa.EstadoJson());
+        }
+
+        public static dynamic Json(string s) { return new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(s); }
+
+        public static string Linhas(dynamic estado) { return string.Join("\n", ((object[])estado["linhas"]).Select(o => (string)o)); }
+
+        public static void Arquivo(string caminho, int bytes)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(caminho));
+            File.WriteAllBytes(caminho, new byte[bytes]);
         }
 
         public static string Get(string caminho, string consulta, out int status)
