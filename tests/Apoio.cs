@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using MonitorPC;
 using Xunit;
 
@@ -55,6 +58,28 @@ namespace MonitorPC.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(caminho));
             File.WriteAllBytes(caminho, new byte[bytes]);
+        }
+
+        static IEnumerable<Control> Controles(Control pai)
+        {
+            foreach (Control c in pai.Controls) { yield return c; foreach (Control x in Controles(c)) yield return x; }
+        }
+
+        // Responde, como o usuário, ao próximo diálogo que abrir: sim/não, cancelar, ou o arquivo escolhido.
+        public static void Responder(DialogResult resposta, string arquivo = null)
+        {
+            new Thread(delegate()
+            {
+                for (int i = 0; i < 200 && Application.OpenForms.Count == 0; i++) Thread.Sleep(50);
+                Form f = Application.OpenForms[Application.OpenForms.Count - 1];
+                Thread.Sleep(300);
+                f.Invoke(new Action(delegate
+                {
+                    if (arquivo == null) { f.DialogResult = resposta; return; }
+                    Controles(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = arquivo;
+                    Controles(f).OfType<Button>().First(b => b.Text == "Open").PerformClick();
+                }));
+            }) { IsBackground = true }.Start();
         }
 
         public static string Get(string caminho, string consulta, out int status)
