@@ -14,7 +14,7 @@ namespace MonitorPC
         public static ConfigAgente Cfg = new ConfigAgente();
         public static volatile string Estado = "desligado";
         public static volatile string UltimoErro;
-        public static int IntervaloMs = 5000;
+        private const int IntervaloMs = 5000;
 
         public static void Iniciar()
         {

@@ -98,10 +98,11 @@ namespace MonitorPC
             linha = Expandir(linha);
             int fim;
             if (linha.StartsWith("\"")) { fim = linha.IndexOf('"', 1); exe = fim < 0 ? linha.Trim('"') : linha.Substring(1, fim - 1); args = fim < 0 ? "" : linha.Substring(fim + 1).Trim(); return; }
+            // Sem aspas: até o ".exe" (o caminho pode ter espaços) ou, sem ".exe", até o primeiro espaço.
             fim = linha.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            if (fim < 0) fim = linha.IndexOf(' ') - 4;
+            fim = fim >= 0 ? fim + 4 : linha.IndexOf(' ');
             if (fim < 0) { exe = linha; args = ""; return; }
-            exe = linha.Substring(0, fim + 4); args = linha.Substring(fim + 4).Trim();
+            exe = linha.Substring(0, fim); args = linha.Substring(fim).Trim();
         }
 
         // Órfão: aponta para um arquivo com caminho completo que não existe mais. Um nome sem
