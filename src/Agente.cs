@@ -19,7 +19,7 @@ namespace MonitorPC
         public static void Iniciar()
         {
             Cfg = ConfigAgente.Ler();
-            if (!Cfg.Existe || !Cfg.Ativo || string.IsNullOrEmpty(Cfg.Servidor)) { Estado = "desligado"; return; }
+            if (!Cfg.Ativo || string.IsNullOrEmpty(Cfg.Servidor)) { Estado = "desligado"; return; }
             Estado = "conectando";
             new Thread(delegate()
             {

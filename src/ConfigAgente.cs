@@ -10,7 +10,6 @@ namespace MonitorPC
     {
         public string Servidor, Chave, Token, Nome, Grupo, Id;
         public bool Ativo, PermitirNaoSupervisionado;
-        public bool Existe;
 
         public static string Arquivo { get { return Program.CaminhoDados("agente.cfg"); } }
 
@@ -26,7 +25,6 @@ namespace MonitorPC
             }
             Func<string, string> s = k => v.ContainsKey(k) && v[k].Length > 0 ? v[k] : null;
             Func<string, bool> b = k => s(k) == "1" || string.Equals(s(k), "true", StringComparison.OrdinalIgnoreCase) || string.Equals(s(k), "sim", StringComparison.OrdinalIgnoreCase);
-            c.Existe = true;
             c.Servidor = s("servidor"); c.Chave = s("chave"); c.Token = s("token");
             c.Nome = s("nome") ?? Environment.MachineName; c.Grupo = s("grupo"); c.Id = s("id") ?? Environment.MachineName;
             c.Ativo = b("ativo"); c.PermitirNaoSupervisionado = b("permitirNaoSupervisionado");

@@ -11,7 +11,7 @@ namespace MonitorPC
     // faz com Tarefa.Log e termina com Tarefa.Resultado (JSON com "tipo").
     internal static class Ferramentas
     {
-        private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        internal const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         private const string Planos = @"SYSTEM\CurrentControlSet\Control\Power\User\PowerSchemes";
 

@@ -11,8 +11,6 @@ namespace MonitorPC
     // MONITORPC_INSTALACAO e MONITORPC_DADOS.
     internal static class Gerenciado
     {
-        private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
-
         private static string PastaInstalacao
         {
             get
@@ -57,7 +55,7 @@ namespace MonitorPC
                             File.Copy(f, f == origem ? ExeInstalado : Path.Combine(PastaInstalacao, Path.GetFileName(f)), true);
                 }
                 Directory.CreateDirectory(PastaDadosGerenciada);
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run))
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Ferramentas.Run))
                     k.SetValue(Program.Nome, "\"" + ExeInstalado + "\" --guardiao");
                 Process.Start(ExeInstalado, "--guardiao");
                 Avisar(silencioso, Program.Nome + " foi instalado e já está rodando. O painel abre pelo ícone perto do relógio.", MessageBoxIcon.Information);
@@ -74,7 +72,7 @@ namespace MonitorPC
                 return;
             bool instalado = File.Exists(ExeInstalado);
             Parar();
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Run, true))
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Ferramentas.Run, true))
                 if (k != null && k.GetValue(Program.Nome) != null) k.DeleteValue(Program.Nome);
             try { if (Directory.Exists(PastaInstalacao)) Directory.Delete(PastaInstalacao, true); }
             catch
