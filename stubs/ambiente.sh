@@ -11,6 +11,7 @@ export MONO_EVENTLOG_TYPE="local:$MONITORPC_TEMP/eventos"   # EventLog do Mono
 export MONITORPC_DADOS="$MONITORPC_TEMP/dados"              # pasta de dados gerenciada
 export MONITORPC_INSTALACAO="$MONITORPC_TEMP/instalado"     # onde o instalador copia o programa
 export MONO_REGISTRY_PATH="$MONITORPC_TEMP/registro"        # HKEY_LOCAL_MACHINE (cópia da amostra)
+export MONITORPC_SERVICOS="$MONITORPC_TEMP/servicos_parados.txt" # serviços que o "net stop" parou
 export SystemRoot="$MONITORPC_TEMP/windows"                 # pasta do Windows
 export XDG_DATA_HOME="$MONITORPC_TEMP/local"                 # AppData\Local (perfis de navegador)
 export XDG_CONFIG_HOME="$MONITORPC_TEMP/roaming"            # AppData\Roaming

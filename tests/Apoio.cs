@@ -28,6 +28,7 @@ namespace MonitorPC.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", NovaPasta());
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaPasta());
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", NovaPasta());
+            Environment.SetEnvironmentVariable("MONITORPC_SERVICOS", Path.Combine(NovaPasta(), "servicos_parados.txt"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Raiz, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Program.PastaDados = NovaPasta();
         }
