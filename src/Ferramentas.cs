@@ -87,7 +87,8 @@ namespace MonitorPC
         private sealed class Entrada
         {
             public RegistryKey Raiz; public string Chave, Valor, Nome, Motivo; // Valor null = a chave inteira
-            public string Id { get { return (Valor == null ? "chave|" : "valor|") + Raiz.Name + "\\" + Chave + "|" + Valor; } }
+            // Sem vírgula, que separa os ids escolhidos no painel.
+            public string Id { get { return ((Valor == null ? "chave|" : "valor|") + Raiz.Name + "\\" + Chave + "|" + Valor).Replace("%", "%25").Replace(",", "%2C"); } }
         }
 
         private static string Expandir(string s) { return Environment.ExpandEnvironmentVariables(s ?? "").Trim(); }
@@ -196,13 +197,14 @@ namespace MonitorPC
             foreach (string n in soValor != null ? new[] { soValor } : k.GetValueNames())
             {
                 object v = k.GetValue(n, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                bool expandir = k.GetValueKind(n) == RegistryValueKind.ExpandString;
                 sb.Append(n.Length == 0 ? "@" : "\"" + n.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"").Append('=');
-                if (v is string) sb.Append('"').Append(((string)v).Replace("\\", "\\\\").Replace("\"", "\\\"")).Append('"');
+                if (v is string && !expandir) sb.Append('"').Append(((string)v).Replace("\\", "\\\\").Replace("\"", "\\\"")).Append('"');
                 else if (v is int) sb.Append("dword:").Append(((int)v).ToString("x8"));
                 else
                 {
-                    byte[] b = v is byte[] ? (byte[])v : v is long ? BitConverter.GetBytes((long)v) : Encoding.Unicode.GetBytes(string.Join("\0", (string[])v) + "\0\0");
-                    sb.Append(v is byte[] ? "hex:" : v is long ? "hex(b):" : "hex(7):").Append(BitConverter.ToString(b).Replace('-', ',').ToLowerInvariant());
+                    byte[] b = v is byte[] ? (byte[])v : v is long ? BitConverter.GetBytes((long)v) : Encoding.Unicode.GetBytes((expandir ? (string)v : string.Join("\0", (string[])v) + "\0") + "\0");
+                    sb.Append(v is byte[] ? "hex:" : v is long ? "hex(b):" : expandir ? "hex(2):" : "hex(7):").Append(BitConverter.ToString(b).Replace('-', ',').ToLowerInvariant());
                 }
                 sb.Append("\r\n");
             }
@@ -253,9 +255,12 @@ namespace MonitorPC
             string[] p = id.Split(new[] { '|' }, 3);
             if (p[0] == "reg")
             {
-                // Guarda antes de apagar, para o Restaurar pôr de volta.
-                File.AppendAllText(ArqDesativados, "reg\t" + p[1] + "\t" + p[2] + "\t" + e[2] + Environment.NewLine);
-                using (RegistryKey k = RaizPorNome(p[1]).OpenSubKey(Run, true)) k.DeleteValue(p[2]);
+                // Guarda antes de apagar, como estava gravado (sem expandir) e com o tipo, para o Restaurar pôr de volta.
+                using (RegistryKey k = RaizPorNome(p[1]).OpenSubKey(Run, true))
+                {
+                    File.AppendAllText(ArqDesativados, "reg\t" + p[1] + "\t" + p[2] + "\t" + k.GetValue(p[2], "", RegistryValueOptions.DoNotExpandEnvironmentNames) + "\t" + k.GetValueKind(p[2]) + Environment.NewLine);
+                    k.DeleteValue(p[2]);
+                }
             }
             else
             {
@@ -278,7 +283,7 @@ namespace MonitorPC
                 {
                     string[] p = linha.Split('\t');
                     if (p[0] == "reg")
-                        using (RegistryKey k = RaizPorNome(p[1]).CreateSubKey(Run)) k.SetValue(p[2], p[3]);
+                        using (RegistryKey k = RaizPorNome(p[1]).CreateSubKey(Run)) k.SetValue(p[2], p[3], (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind), p[4]));
                     else if (File.Exists(p[2])) File.Move(p[2], p[1]);
                     else continue;
                     Tarefa.Log("Restaurado: " + (p[0] == "reg" ? p[2] : Path.GetFileName(p[1])));

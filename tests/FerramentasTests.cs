@@ -59,17 +59,26 @@ namespace MonitorPC.Tests
                 k.SetValue("Existe", "\"" + Path.Combine(Apoio.Raiz, "README.md") + "\"");
                 k.SetValue("SemPasta", "rundll32.exe algo.dll,Iniciar");
             }
-            using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + @"\Velho")) { k.SetValue("DisplayName", "Velho"); k.SetValue("UninstallString", "/nao/existe/unins.exe"); }
+            using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + @"\Velho"))
+            {
+                k.SetValue("DisplayName", "Velho"); k.SetValue("UninstallString", "/nao/existe/unins.exe");
+                k.SetValue("InstallLocation", "%ProgramFiles%\\App", RegistryValueKind.ExpandString);
+            }
+            // A vírgula no nome não pode quebrar o id, que o painel manda numa lista separada por vírgulas.
+            using (var k = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\SharedDLLs")) k.SetValue("/nao/existe/Empresa, Inc/lib.dll", 1);
             var r = Apoio.Ferramenta("acao=registro_varrer")["resultado"];
             var ids = ((object[])r["itens"]).Cast<dynamic>().Select(i => (string)i["id"]).ToList();
             // Só o que aponta para um caminho completo que não existe é órfão.
-            Assert.Equal(2, ids.Count);
+            Assert.Equal(3, ids.Count);
             Assert.Contains(ids, i => i.EndsWith("|Sumiu"));
 
             // Um id que não bate mais (já removido) é ignorado.
             r = Apoio.Ferramenta("acao=registro_limpar&ids=" + Esc(string.Join(",", ids) + ",valor|HKEY_LOCAL_MACHINE\\x|y"))["resultado"];
-            Assert.Equal(2, r["removidas"]);
+            Assert.Equal(3, r["removidas"]);
             string backup = File.ReadAllText((string)r["backup"]);
+            // REG_EXPAND_SZ volta como REG_EXPAND_SZ: hex(2), UTF-16 terminado em zero.
+            Assert.Contains("\"InstallLocation\"=hex(2):25,00,50,00,72,00,6f,00,67,00,72,00,61,00,6d,00,46,00,69,00,6c,00,65,00,73,00,25,00,5c,00,41,00,70,00,70,00,00,00\r\n", backup);
+            Assert.Contains("\"/nao/existe/Empresa, Inc/lib.dll\"=dword:00000001", backup);
             Assert.Contains("\"Sumiu\"=\"\\\"/nao/existe/app.exe\\\" /x\"", backup);
             Assert.Contains("\"DisplayName\"=\"Velho\"", backup);
             using (var k = Registry.LocalMachine.OpenSubKey(Run)) Assert.Equal(new[] { "Existe", "SemPasta" }, k.GetValueNames().OrderBy(n => n));
@@ -80,7 +89,7 @@ namespace MonitorPC.Tests
         [Fact]
         public void InicializacaoDesativadaVoltaNoRestaurar()
         {
-            using (var k = Registry.LocalMachine.CreateSubKey(Run)) k.SetValue("Teclado", "rundll32.exe teclado.dll");
+            using (var k = Registry.LocalMachine.CreateSubKey(Run)) k.SetValue("Teclado", @"%SystemRoot%\ferramenta.exe", RegistryValueKind.ExpandString);
             var itens = (object[])Apoio.Ferramenta("acao=inicio_listar")["resultado"]["itens"];
             string id = itens.Cast<dynamic>().Select(i => (string)i["id"]).First(i => i.EndsWith("|Teclado"));
             Apoio.Ferramenta("acao=inicio_desativar&id=" + Esc(id));
@@ -88,7 +97,12 @@ namespace MonitorPC.Tests
             // Desativar de novo o que já saiu é um erro da tarefa.
             Assert.NotNull(Apoio.Ferramenta("acao=inicio_desativar&id=" + Esc(id))["erro"]);
             Assert.Equal(1, Apoio.Ferramenta("acao=inicio_restaurar")["resultado"]["restaurados"]);
-            using (var k = Registry.LocalMachine.OpenSubKey(Run)) Assert.Equal("rundll32.exe teclado.dll", k.GetValue("Teclado"));
+            // Volta como estava gravado: sem expandir e com o mesmo tipo.
+            using (var k = Registry.LocalMachine.OpenSubKey(Run))
+            {
+                Assert.Equal(@"%SystemRoot%\ferramenta.exe", k.GetValue("Teclado", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                Assert.Equal(RegistryValueKind.ExpandString, k.GetValueKind("Teclado"));
+            }
         }
 
         [Fact]
@@ -131,7 +145,14 @@ namespace MonitorPC.Tests
             var r = Apoio.Ferramenta("acao=energia")["resultado"];
             Assert.Equal("381b", r["ativo"]);
             Assert.Contains(((object[])r["planos"]).Cast<dynamic>(), p => p["nome"] == "Equilibrado" && p["ativo"]);
-            Assert.Contains("powercfg /setactive 8c5e", Apoio.Linhas(Apoio.Ferramenta("acao=energia&id=8c5e")));
+            // O plano escolhido passa a ser o ativo na lista que vem depois; um plano que não existe é um erro.
+            var e = Apoio.Ferramenta("acao=energia&id=8c5e");
+            Assert.Contains("powercfg /setactive 8c5e", Apoio.Linhas(e));
+            Assert.Equal("8c5e", e["resultado"]["ativo"]);
+            Assert.Contains(((object[])e["resultado"]["planos"]).Cast<dynamic>(), p => p["nome"] == "Alto desempenho" && p["ativo"]);
+            e = Apoio.Ferramenta("acao=energia&id=" + Esc("8c5e,381b"));
+            Assert.StartsWith("Não consegui ativar o plano", (string)e["erro"]);
+            Assert.Equal("8c5e", Ferramentas.PlanoAtivo());
         }
 
         [Fact]
