@@ -15,6 +15,7 @@ namespace MonitorPC
         private static volatile bool _ativo;
         private static string _tipo, _motivo;
         private static int _segundos;
+        private static volatile int _teste; // conta os testes: cada carga só segue enquanto o seu roda
         private static DateTime _inicio, _fim;
         private static double? _cpuMax, _gpuMax;
         private static long _ramBytes;
@@ -25,6 +26,7 @@ namespace MonitorPC
         // Devolve null se iniciou, ou o motivo de não ter iniciado.
         public static string Iniciar(string tipo, int segundos, int intervaloMs)
         {
+            int teste;
             lock (_trava)
             {
                 if (_ativo) return "Já existe um teste de estresse em andamento. Pare o atual antes de iniciar outro.";
@@ -33,13 +35,14 @@ namespace MonitorPC
                 _cpuMax = _gpuMax = null; _amostras.Clear(); _ramBytes = 0;
                 _inicio = DateTime.UtcNow; _fim = _inicio.AddSeconds(segundos);
                 _ativo = true;
+                teste = ++_teste;
             }
             if (tipo == "cpu")
             {
                 for (int i = 0; i < Environment.ProcessorCount; i++)
-                    new Thread(delegate() { CargaCpu(intervaloMs); }) { IsBackground = true, Priority = ThreadPriority.BelowNormal }.Start();
+                    new Thread(delegate() { CargaCpu(teste, intervaloMs); }) { IsBackground = true, Priority = ThreadPriority.BelowNormal }.Start();
             }
-            else new Thread(delegate() { CargaRam(intervaloMs); }) { IsBackground = true }.Start();
+            else new Thread(delegate() { CargaRam(teste, intervaloMs); }) { IsBackground = true }.Start();
             return null;
         }
 
@@ -51,30 +54,34 @@ namespace MonitorPC
                 _ativo = false;
                 _motivo = motivo;
                 _fim = DateTime.UtcNow;
+                Monitor.PulseAll(_trava); // acorda a carga de RAM que espera o intervalo
             }
         }
 
+        // O teste desta carga ainda é o que está rodando.
+        private static bool Atual(int teste) { return _ativo && teste == _teste; }
+
         // Continua enquanto o teste está ativo; no fim do tempo, encerra o teste.
-        private static bool Continuar()
+        private static bool Continuar(int teste)
         {
-            if (!_ativo) return false;
+            if (!Atual(teste)) return false;
             if (DateTime.UtcNow < _fim) return true;
             Parar("Teste concluído: o tempo acabou.");
             return false;
         }
 
-        private static void CargaCpu(int intervaloMs)
+        private static void CargaCpu(int teste, int intervaloMs)
         {
             double x = 1;
-            while (Continuar())
+            while (Continuar(teste))
             {
-                // Conta sem parar por intervaloMs e só então olha se deve seguir.
+                // Conta sem parar por intervaloMs e só então olha o tempo; parado, sai na hora.
                 DateTime ate = DateTime.UtcNow.AddMilliseconds(intervaloMs);
-                while (DateTime.UtcNow < ate) for (int i = 0; i < 10000; i++) x = Math.Sqrt(x * 1.0000001 + i);
+                while (DateTime.UtcNow < ate && Atual(teste)) for (int i = 0; i < 10000; i++) x = Math.Sqrt(x * 1.0000001 + i);
             }
         }
 
-        private static void CargaRam(int intervaloMs)
+        private static void CargaRam(int teste, int intervaloMs)
         {
             // Usa até 60% da memória livre informada pelo Windows (1 GB se não souber).
             double livreGB = Program.Col != null && Program.Col.Win.RamLivreGB.HasValue ? Program.Col.Win.RamLivreGB.Value : 1;
@@ -84,7 +91,7 @@ namespace MonitorPC
             try
             {
                 byte passo = 0;
-                while (Continuar())
+                while (Continuar(teste))
                 {
                     if ((long)blocos.Count * bloco + bloco <= alvo)
                     {
@@ -96,9 +103,9 @@ namespace MonitorPC
                     foreach (byte[] b in blocos)
                     {
                         for (int i = 0; i < b.Length; i += 4096) b[i] = passo;
-                        if (!_ativo) break;
+                        if (!Atual(teste)) break;
                     }
-                    Thread.Sleep(intervaloMs);
+                    lock (_trava) if (Atual(teste)) Monitor.Wait(_trava, intervaloMs);
                 }
             }
             finally { blocos.Clear(); GC.Collect(); }
@@ -118,7 +125,7 @@ namespace MonitorPC
             }
             if (cpuTemp >= LimiteCpu) Parar("Parado por segurança: o processador chegou a " + cpuTemp.Value.ToString("0") + " °C (limite " + LimiteCpu + " °C).");
             else if (gpuTemp >= LimiteGpu) Parar("Parado por segurança: a placa de vídeo chegou a " + gpuTemp.Value.ToString("0") + " °C (limite " + LimiteGpu + " °C).");
-            else Continuar();
+            else Continuar(_teste);
         }
 
         public static string Json()

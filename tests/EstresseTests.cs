@@ -35,6 +35,7 @@ namespace MonitorPC.Tests
         [Fact]
         public void RamAlocaEPararNaHora()
         {
+            Program.Col = null; // sem a memória livre do Windows, o alvo é 60% de 1 GB: 9 blocos de 64 MB
             Assert.True(Stress("acao=iniciar&tipo=ram&seg=60&int=50")["ok"]);
             Esperar(() => Stress("")["estado"]["ramAlocadaMB"] >= 128, 5000);
             // Um segundo teste e um tipo desconhecido são recusados.
@@ -43,6 +44,11 @@ namespace MonitorPC.Tests
             Assert.False(Estresse.Ativo);
             Assert.Equal("Parado por você.", r["estado"]["motivoParada"]);
             Assert.True(r["estado"]["ramAlocadaMB"] >= 128);
+            // Parar e iniciar de novo na hora: a carga do teste anterior não segue no novo.
+            Assert.True(Stress("acao=iniciar&tipo=ram&seg=60&int=50")["ok"]);
+            Esperar(() => Stress("")["estado"]["ramAlocadaMB"] >= 576, 10000);
+            Thread.Sleep(1000);
+            Assert.Equal(576, Stress("acao=parar")["estado"]["ramAlocadaMB"]);
             Assert.Equal("Tipo de teste desconhecido: use cpu ou ram.", Stress("acao=iniciar&tipo=gpu")["erro"]);
         }
 
@@ -57,13 +63,18 @@ namespace MonitorPC.Tests
             col.Iniciar();
             Action ciclo = () => { col.Atualizar(); Estresse.VerificarSeguranca(col.UltimaCpuTemp, col.UltimaGpuTemp); };
 
-            Assert.Null(Estresse.Iniciar("cpu", 60, 100));
+            // Um intervalo longo não segura a carga depois da parada.
+            Assert.Null(Estresse.Iniciar("cpu", 60, 15000));
             ciclo();
             Assert.True(Estresse.Ativo);
             // O ponto quente da GPU conta quando é maior que o núcleo.
             File.WriteAllText(arq, File.ReadAllText(arq).Replace("GPU Hot Spot | 75", "GPU Hot Spot | 91"));
             ciclo();
             Assert.False(Estresse.Ativo);
+            Thread.Sleep(300);
+            TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(1000);
+            Assert.InRange((Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalMilliseconds, 0, 400);
             var m = Apoio.Json(Estresse.Json());
             Assert.StartsWith("Parado por segurança: a placa de vídeo chegou a 91", (string)m["motivoParada"]);
             Assert.Equal(70, m["monitor"]["cpuMax"]);
