@@ -49,10 +49,8 @@ namespace MonitorPC
                 Directory.CreateDirectory(PastaInstalacao);
                 if (!string.Equals(Path.GetFullPath(origem), Path.GetFullPath(ExeInstalado), StringComparison.OrdinalIgnoreCase))
                 {
-                    // O executável e as bibliotecas que estão ao lado dele.
-                    foreach (string f in Directory.GetFiles(Path.GetDirectoryName(origem)))
-                        if (f == origem || f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".exe.config", StringComparison.OrdinalIgnoreCase))
-                            File.Copy(f, f == origem ? ExeInstalado : Path.Combine(PastaInstalacao, Path.GetFileName(f)), true);
+                    // Só o executável: as bibliotecas vão dentro dele.
+                    File.Copy(origem, ExeInstalado, true);
                 }
                 Directory.CreateDirectory(PastaDadosGerenciada);
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Ferramentas.Run))

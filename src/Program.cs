@@ -317,6 +317,7 @@ namespace MonitorPC
             cm.Items.Add("Remover o MonitorPC deste PC...", null, delegate { Gerenciado.Desinstalar(false); });
             _tray.ContextMenuStrip = cm;
             _tray.DoubleClick += delegate { AbrirNavegador(Port); };
+            _tray.BalloonTipClicked += delegate { AbrirNavegador(Port); };
 
             string aviso = IsAdmin ? "Rodando em segundo plano. Clique aqui para abrir o painel."
                                    : "Rodando SEM administrador: vários sensores ficam indisponíveis.";

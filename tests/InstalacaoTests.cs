@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -11,6 +13,9 @@ namespace MonitorPC.Tests
     public class InstalacaoTests
     {
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        // O instalador roda de uma pasta que só tem o executável: as bibliotecas vão dentro dele.
+        static readonly string Exe = Path.Combine(Apoio.NovaPasta(), "MonitorPC.exe");
+        static InstalacaoTests() { File.Copy(Path.Combine(Apoio.Raiz, "src/bin/Debug/net48/MonitorPC.exe"), Exe); }
 
         static string ValorRun()
         {
@@ -31,7 +36,9 @@ namespace MonitorPC.Tests
 
         static void Rodar(string inst, string dados, string args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Apoio.Raiz, "src/bin/Debug/net48/MonitorPC.exe") + "\" " + args) { UseShellExecute = false };
+            var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args) { UseShellExecute = false };
+            psi.EnvironmentVariables["MONITORPC_SENSORES"] = Path.Combine(Apoio.Raiz, "stubs/amostra/sensores.txt");
+            psi.EnvironmentVariables["MONITORPC_WMI"] = Path.Combine(Apoio.Raiz, "stubs/amostra/wmi.txt");
             psi.EnvironmentVariables["MONITORPC_INSTALACAO"] = inst;
             psi.EnvironmentVariables["MONITORPC_DADOS"] = dados;
             Process p = Process.Start(psi);
@@ -46,10 +53,13 @@ namespace MonitorPC.Tests
             Rodar(inst, dados, "--instalar --silencioso");
             try
             {
-                Assert.True(File.Exists(Path.Combine(inst, "MonitorPC.exe")));
+                Assert.Equal(new[] { "MonitorPC.exe" }, Directory.GetFiles(inst).Select(Path.GetFileName));
                 Assert.Equal("\"" + Path.Combine(inst, "MonitorPC.exe") + "\" --guardiao", ValorRun());
                 // O guardião abre o agente instalado, que usa a pasta de dados gerenciada.
                 Esperar(() => File.Exists(Path.Combine(dados, "porta_remoto.txt")));
+                // Os sensores e o WMI da amostra vêm das bibliotecas embutidas no executável instalado.
+                string url = "http://127.0.0.1:" + File.ReadAllText(Path.Combine(dados, "porta_remoto.txt")) + "/api/sensores";
+                Esperar(() => { string j = new WebClient().DownloadString(url); return j.Contains("\"CPU Package\"") && j.Contains("\"PC-SALA\""); });
                 string[] p = File.ReadAllLines(pids);
                 int guardiao = int.Parse(p[0]), agente = int.Parse(p[1]);
 
