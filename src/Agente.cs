@@ -33,7 +33,7 @@ namespace MonitorPC
 
         public static string Descricao()
         {
-            if (Estado == "desligado") return "Suporte remoto desligado (sem configuração em " + ConfigAgente.Arquivo + ").";
+            if (Estado == "desligado") return "Suporte remoto desligado " + (System.IO.File.Exists(ConfigAgente.Arquivo) ? "em " + ConfigAgente.Arquivo : "(sem configuração em " + ConfigAgente.Arquivo + ")") + ".";
             if (Estado == "erro") return "Suporte remoto com erro ao falar com " + Cfg.Servidor + ": " + UltimoErro;
             return "Suporte remoto " + Estado + " a " + Cfg.Servidor + " como \"" + Cfg.Nome + "\".";
         }

@@ -93,6 +93,7 @@ namespace MonitorPC.Tests
             Agente.Iniciar();
             Assert.Equal("desligado", Estado()["estado"]);
             Assert.Equal(false, Estado()["ativo"]);
+            Assert.Equal("Suporte remoto desligado em " + ConfigAgente.Arquivo + ".", Agente.Descricao());
         }
 
         [Fact]

@@ -15,6 +15,7 @@ fila = {}          # id do agente -> comandos pendentes
 resultados = []    # (hora, agente, comando, resultado)
 para_enviar = {}   # token -> (nome, bytes) que o agente vai baixar
 pedidos = set()    # tokens de arquivos pedidos ao agente
+donos = {}         # id do comando -> id do agente a quem foi pedido
 numeros = itertools.count(1)
 
 
@@ -55,7 +56,7 @@ class Tratador(BaseHTTPRequestHandler):
             comandos, fila[rel.get("id")] = fila.get(rel.get("id"), []), []
             return self.responder(200, json.dumps({"ok": True, "comandos": comandos}))
         if url.path == "/api/agente/resultado":
-            resultados.append((time.strftime("%H:%M:%S"), q.get("cmd"), json.loads(corpo.decode("utf-8"))))
+            resultados.append((time.strftime("%H:%M:%S"), donos.get(q.get("cmd")), q.get("cmd"), json.loads(corpo.decode("utf-8"))))
             return self.responder(200, '{"ok":true}')
         if url.path == "/api/agente/arquivo":
             if q.get("token") not in para_enviar:
@@ -78,13 +79,17 @@ class Tratador(BaseHTTPRequestHandler):
             cmd.update(modo=f.get("modo") or "ver", tecnico=f.get("tecnico") or "Técnico")
         elif cmd["tipo"] == "arquivo_enviar":
             caminho = f.get("caminho") or ""
-            with open(caminho, "rb") as a:
-                cmd.update(token=secrets.token_hex(8), nome=os.path.basename(caminho))
-                para_enviar[cmd["token"]] = (cmd["nome"], a.read())
+            try:
+                with open(caminho, "rb") as a:
+                    cmd.update(token=secrets.token_hex(8), nome=os.path.basename(caminho))
+                    para_enviar[cmd["token"]] = (cmd["nome"], a.read())
+            except OSError as erro:
+                return self.responder(400, "não consegui ler o arquivo %r: %s" % (caminho, erro.strerror), "text/plain; charset=utf-8")
         elif cmd["tipo"] == "arquivo_pedir":
             cmd["token"] = secrets.token_hex(8)
             pedidos.add(cmd["token"])
         fila.setdefault(f.get("agente"), []).append(cmd)
+        donos[cmd["id"]] = f.get("agente")
         self.send_response(303)
         self.send_header("Location", "/")
         self.end_headers()
@@ -109,7 +114,7 @@ def pagina():
             '<button name="tipo" value="arquivo_pedir">Pedir arquivo</button><button name="tipo" value="elevar">Pedir administrador</button></form>'
             + form + '<input name="caminho" size="50" placeholder="arquivo desta máquina"><button name="tipo" value="arquivo_enviar">Mandar arquivo</button></form>'
             + "<p>pendentes: %s</p>" % e(json.dumps(fila.get(ident, []), ensure_ascii=False)))
-    res = "".join("<li>%s pedido %s: %s</li>" % (h, e(str(c)), e(json.dumps(r, ensure_ascii=False))) for h, c, r in reversed(resultados))
+    res = "".join("<li>%s %s, pedido %s: %s</li>" % (h, e(str(a)), e(str(c)), e(json.dumps(r, ensure_ascii=False))) for h, a, c, r in reversed(resultados))
     arqs = "".join('<li><a href="/recebidos/%s">%s</a></li>' % (urllib.parse.quote(n), e(n))
                    for n in (sorted(os.listdir(opcoes.pasta)) if os.path.isdir(opcoes.pasta) else []))
     return ('<!doctype html><meta charset="utf-8"><meta http-equiv="refresh" content="5"><title>Suporte remoto (substituto)</title>'
