@@ -112,14 +112,34 @@ namespace MonitorPC
                         caminho = caminho.Substring(0, qm);
                     }
 
-                    // Content-Length
+                    // Content-Length, Host e o cabecalho que so o painel manda
                     int tamanho = 0;
+                    string host = "", painel = null;
                     foreach (string l in linhas)
                     {
                         if (l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                         {
                             int.TryParse(l.Substring(15).Trim(), out tamanho);
                         }
+                        else if (l.StartsWith("Host:", StringComparison.OrdinalIgnoreCase))
+                        {
+                            host = l.Substring(5).Trim();
+                        }
+                        else if (l.StartsWith("X-MonitorPC:", StringComparison.OrdinalIgnoreCase))
+                        {
+                            painel = l.Substring(12).Trim();
+                        }
+                    }
+
+                    // A API so atende o proprio painel: outra pagina aberta no navegador nao pode
+                    // mandar X-MonitorPC (nao damos permissao de CORS), e um nome de outro site
+                    // apontado para 127.0.0.1 chega com outro Host.
+                    int porta = ((IPEndPoint)_listener.LocalEndpoint).Port;
+                    if (caminho.StartsWith("/api/") && (painel == null ||
+                        (host != "127.0.0.1:" + porta && host != "localhost:" + porta)))
+                    {
+                        Enviar(ns, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Proibido"));
+                        return;
                     }
 
                     // corpo que ja veio junto com o cabecalho
@@ -553,7 +573,6 @@ namespace MonitorPC
             cab.Append("Content-Type: ").Append(tipo).Append("\r\n");
             cab.Append("Content-Length: ").Append(corpo.Length.ToString(CultureInfo.InvariantCulture)).Append("\r\n");
             cab.Append("Cache-Control: no-store\r\n");
-            cab.Append("Access-Control-Allow-Origin: *\r\n");
             cab.Append("Connection: close\r\n\r\n");
 
             byte[] parte = Encoding.ASCII.GetBytes(cab.ToString());

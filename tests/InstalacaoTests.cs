@@ -59,7 +59,7 @@ namespace MonitorPC.Tests
                 Esperar(() => File.Exists(Path.Combine(dados, "porta_remoto.txt")));
                 // Os sensores e o WMI da amostra vêm das bibliotecas embutidas no executável instalado.
                 string url = "http://127.0.0.1:" + File.ReadAllText(Path.Combine(dados, "porta_remoto.txt")) + "/api/sensores";
-                Esperar(() => { string j = new WebClient().DownloadString(url); return j.Contains("\"CPU Package\"") && j.Contains("\"PC-SALA\""); });
+                Esperar(() => { string j = new WebClient { Headers = { ["X-MonitorPC"] = "1" } }.DownloadString(url); return j.Contains("\"CPU Package\"") && j.Contains("\"PC-SALA\""); });
                 string[] p = File.ReadAllLines(pids);
                 int guardiao = int.Parse(p[0]), agente = int.Parse(p[1]);
 

@@ -62,13 +62,19 @@ namespace MonitorPC.Tests
                 int porta = int.Parse(File.ReadAllText(arq));
                 Assert.InRange(porta, 8900, 8949);
                 string json = null;
+                WebClient painel = new WebClient { Encoding = Encoding.UTF8, Headers = { ["X-MonitorPC"] = "1" } };
                 for (int i = 0; i < 50; i++)
                 {
-                    json = new WebClient { Encoding = Encoding.UTF8 }.DownloadString("http://127.0.0.1:" + porta + "/api/sensores");
+                    json = painel.DownloadString("http://127.0.0.1:" + porta + "/api/sensores");
                     if (json.Contains("\"pronto\":true")) break;
                     Thread.Sleep(200);
                 }
                 Assert.Equal("Intel Core i5-10400", (string)Json(json)["cpu"]["nome"]);
+                // Nenhuma outra origem lê as respostas, e sem o cabeçalho do painel a API não age.
+                Assert.Null(painel.ResponseHeaders["Access-Control-Allow-Origin"]);
+                var recusa = Assert.Throws<WebException>(() => new WebClient().UploadString("http://127.0.0.1:" + porta + "/api/config", "{}"));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)recusa.Response).StatusCode);
+                Assert.False(File.Exists(Path.Combine(dados, "config.json")));
                 Assert.False(p.HasExited);
             }
             finally
