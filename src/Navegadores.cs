@@ -153,11 +153,8 @@ namespace MonitorPC
                         Add(lista, d, p, "dados", "Dados de sites (Local Storage / IndexedDB)",
                             "O que os sites guardam no PC: preferências, rascunhos, dados de aplicativos web. Alguns sites podem pedir login ou configuração de novo.",
                             Path.Combine(dir, "Local Storage"), Path.Combine(dir, "IndexedDB"),
-                            Path.Combine(dir, "Session Storage"), Path.Combine(dir, "databases"),
-                            Path.Combine(dir, "File System"));
+                            Path.Combine(dir, "databases"), Path.Combine(dir, "File System"));
 
-                        // "Session Storage" is listed under both "dados" and "sessao". If both are
-                        // selected, whichever runs second finds nothing left.
                         Add(lista, d, p, "sessao", "Abas e sessão salva",
                             "As abas que ficariam abertas na próxima vez. Use quando o navegador abre travando por causa de aba com problema.",
                             Path.Combine(dir, "Sessions"), Path.Combine(dir, "Session Storage"));

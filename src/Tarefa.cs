@@ -146,31 +146,33 @@ namespace MonitorPC
                 psi.StandardOutputEncoding = Encoding.GetEncoding(GetOemCP());
                 psi.StandardErrorEncoding = psi.StandardOutputEncoding;
 
-                Process p = new Process();
-                p.StartInfo = psi;
-                p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e)
+                using (Process p = new Process())
                 {
-                    if (!string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0) // sem linhas em branco
+                    p.StartInfo = psi;
+                    p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e)
                     {
-                        Log(e.Data.TrimEnd());
-                    }
-                };
-                p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e)
-                {
-                    if (!ocultarErros && !string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0)
+                        if (!string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0) // sem linhas em branco
+                        {
+                            Log(e.Data.TrimEnd());
+                        }
+                    };
+                    p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e)
                     {
-                        Log(e.Data.TrimEnd());
-                    }
-                };
-                p.Start();
-                _proc = p;
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                p.WaitForExit();
-                int saida = p.ExitCode;
-                _proc = null;
-                Log("(terminou com código " + saida + ")");
-                return saida;
+                        if (!ocultarErros && !string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0)
+                        {
+                            Log(e.Data.TrimEnd());
+                        }
+                    };
+                    p.Start();
+                    _proc = p;
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
+                    p.WaitForExit();
+                    int saida = p.ExitCode;
+                    _proc = null;
+                    Log("(terminou com código " + saida + ")");
+                    return saida;
+                }
             }
             catch (Exception ex)
             {

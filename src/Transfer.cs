@@ -58,9 +58,9 @@ namespace MonitorPC
         {
             var cfg = MonitorPC.Agente.Cfg;
             if (String.IsNullOrEmpty(token)) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "sem token"));
-            // The dialog has to be shown on the UI thread. Both cancel and an exception come back
-            // as null.
-            object r = Remoto.RodarNaUI(new Func<string>(delegate
+            // The dialog has to be shown on the UI thread. Cancel comes back as null, a failure as
+            // the exception.
+            object r = Remoto.RodarNaUI(new Func<object>(delegate
             {
                 try
                 {
@@ -71,8 +71,9 @@ namespace MonitorPC
                     sel.Dispose();
                     return escolhido;
                 }
-                catch { return null; }
+                catch (Exception ex) { return ex; }
             }), new object[0]);
+            if (r is Exception) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", ((Exception)r).Message));
             string caminho = r as string;
             // Cancel is flagged separately so the caller can tell it apart from a real error.
             if (String.IsNullOrEmpty(caminho)) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "cancelado"), Jw.PB("cancelado", true));
