@@ -114,7 +114,8 @@ namespace MonitorPC
 
                     // Content-Length, Host e o cabecalho que so o painel manda
                     int tamanho = 0;
-                    string host = "", painel = null;
+                    string host = "";
+                    bool doPainel = false;
                     foreach (string l in linhas)
                     {
                         if (l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
@@ -127,7 +128,7 @@ namespace MonitorPC
                         }
                         else if (l.StartsWith("X-MonitorPC:", StringComparison.OrdinalIgnoreCase))
                         {
-                            painel = l.Substring(12).Trim();
+                            doPainel = true;
                         }
                     }
 
@@ -135,7 +136,7 @@ namespace MonitorPC
                     // mandar X-MonitorPC (nao damos permissao de CORS), e um nome de outro site
                     // apontado para 127.0.0.1 chega com outro Host.
                     int porta = ((IPEndPoint)_listener.LocalEndpoint).Port;
-                    if (caminho.StartsWith("/api/") && (painel == null ||
+                    if (caminho.StartsWith("/api/") && (!doPainel ||
                         (host != "127.0.0.1:" + porta && host != "localhost:" + porta)))
                     {
                         Enviar(ns, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Proibido"));
