@@ -47,7 +47,7 @@ namespace MonitorPC
                 try
                 {
                     TcpClient cliente = _listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(delegate(object param0) { Atender(cliente); });
+                    ThreadPool.QueueUserWorkItem(delegate { Atender(cliente); });
                 }
                 catch
                 {
@@ -210,7 +210,7 @@ namespace MonitorPC
                 string ids = Param(consulta, "ids") ?? "";
                 string vol = Param(consulta, "vol") ?? "C:";
                 string modo = Param(consulta, "modo") ?? "";
-                string id1 = Param(consulta, "id") ?? "";
+                string id = Param(consulta, "id") ?? "";
 
                 string aviso = null;
 
@@ -268,7 +268,7 @@ namespace MonitorPC
                         aviso = Tarefa.Iniciar(acao, "Lendo os programas que abrem com o Windows", delegate { Ferramentas.ListarInicializacao(); });
                         break;
                     case "inicio_desativar":
-                        aviso = Tarefa.Iniciar(acao, "Desativando da inicialização", delegate { Ferramentas.DesativarInicio(id1); });
+                        aviso = Tarefa.Iniciar(acao, "Desativando da inicialização", delegate { Ferramentas.DesativarInicio(id); });
                         break;
                     case "inicio_restaurar":
                         aviso = Tarefa.Iniciar(acao, "Restaurando a inicialização", delegate { Ferramentas.RestaurarInicio(); });
@@ -277,7 +277,7 @@ namespace MonitorPC
                         aviso = Tarefa.Iniciar(acao, "Listando os programas instalados", delegate { Ferramentas.ListarProgramas(); });
                         break;
                     case "programa_desinstalar":
-                        aviso = Tarefa.Iniciar(acao, "Desinstalando o programa", delegate { Ferramentas.Desinstalar(id1); });
+                        aviso = Tarefa.Iniciar(acao, "Desinstalando o programa", delegate { Ferramentas.Desinstalar(id); });
                         break;
                     case "disco_otimizar":
                         aviso = Tarefa.Iniciar(acao, "Otimizando o disco " + vol, delegate { Ferramentas.Otimizar(vol); });
@@ -298,7 +298,7 @@ namespace MonitorPC
                         aviso = Tarefa.Iniciar(acao, "Limpando a fila de impressão", delegate { Ferramentas.FilaImpressao(); });
                         break;
                     case "energia":
-                        aviso = Tarefa.Iniciar(acao, "Planos de energia", delegate { Ferramentas.PlanosEnergia(id1); });
+                        aviso = Tarefa.Iniciar(acao, "Planos de energia", delegate { Ferramentas.PlanosEnergia(id); });
                         break;
                     case "reiniciar":
                         aviso = Tarefa.Iniciar(acao, "Reiniciando o computador", delegate { Ferramentas.Reiniciar(); });
@@ -323,19 +323,19 @@ namespace MonitorPC
             // ---- teste de estresse ----
             if (caminho == "/api/stress")
             {
-                string act = Param(consulta, "acao");
+                string acao = Param(consulta, "acao");
                 string tipo = Param(consulta, "tipo");
                 int segundos = 0, interv = 100;
                 int.TryParse(Param(consulta, "seg"), out segundos);
                 int.TryParse(Param(consulta, "int"), out interv);
 
                 string aviso = null;
-                if (act == "iniciar")
+                if (acao == "iniciar")
                 {
                     aviso = Estresse.Iniciar(tipo, segundos <= 0 ? 180 : segundos,
                                                    interv <= 0 ? 100 : interv);
                 }
-                else if (act == "parar")
+                else if (acao == "parar")
                 {
                     Estresse.Parar("Parado por você.");
                 }
@@ -376,8 +376,7 @@ namespace MonitorPC
             // ---- configuracao e historico ----
             if (caminho == "/api/config" || caminho == "/api/historico")
             {
-                string pasta = "";
-                string arq = caminho == "/api/config" ? pasta + "config.json" : pasta + "historico.json";
+                string arq = caminho == "/api/config" ? "config.json" : "historico.json";
 
                 if (metodo == "POST")
                 {
@@ -393,7 +392,7 @@ namespace MonitorPC
                 }
                 else
                 {
-                    byte[] vazio = Encoding.UTF8.GetBytes("{}");
+                    byte[] conteudo = Encoding.UTF8.GetBytes("{}");
                     try
                     {
                         string caminhoArq = Program.CaminhoDados(arq);
@@ -405,14 +404,14 @@ namespace MonitorPC
                                                .TrimStart('\uFEFF').Trim();
                             if (texto.Length > 0)
                             {
-                                vazio = Encoding.UTF8.GetBytes(texto);
+                                conteudo = Encoding.UTF8.GetBytes(texto);
                             }
                         }
                     }
                     catch
                     {
                     }
-                    Enviar(ns, 200, "application/json; charset=utf-8", vazio);
+                    Enviar(ns, 200, "application/json; charset=utf-8", conteudo);
                 }
                 return;
             }
@@ -521,7 +520,7 @@ namespace MonitorPC
                 {
                     return ja;
                 }
-                byte[] vazio = new byte[0];
+                byte[] conteudo = new byte[0];
                 try
                 {
                     using (Stream fluxo = System.Reflection.Assembly.GetExecutingAssembly()
@@ -540,15 +539,15 @@ namespace MonitorPC
                                 }
                                 pos += lido;
                             }
-                            vazio = dados;
+                            conteudo = dados;
                         }
                     }
                 }
                 catch
                 {
                 }
-                _cache[nome] = vazio;
-                return vazio;
+                _cache[nome] = conteudo;
+                return conteudo;
             }
         }
 
