@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Comum;
-using Jw = MonitorPC.J;
 
 namespace MonitorPC
 {
@@ -18,10 +15,10 @@ namespace MonitorPC
         // pasta própria dentro da Área de Trabalho do usuário
         static string PastaRecebidos()
         {
-            string pasta = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "MonitorPC-Recebidos");
+            string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "MonitorPC-Recebidos");
             // A failure to create the folder is ignored here; the write in Receber then reports
             // the error.
-            try { System.IO.Directory.CreateDirectory(pasta); } catch { }
+            try { Directory.CreateDirectory(pasta); } catch { }
             return pasta;
         }
 
@@ -29,26 +26,26 @@ namespace MonitorPC
         // baixa do servidor e salva na Área de Trabalho, numa pasta própria
         public static string Receber(string token, string nome)
         {
-            var cfg = MonitorPC.Agente.Cfg;
-            if (String.IsNullOrEmpty(token)) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "sem token"));
+            var cfg = Agente.Cfg;
+            if (String.IsNullOrEmpty(token)) return J.Obj(J.PB("ok", false), J.PS("erro", "sem token"));
 
             string e;
             // The token goes in the query string with an empty body. The timeout is 120000 ms,
             // which is 2 minutes.
             byte[] dados = HttpMini.Post(cfg.Url("/api/agente/arquivo?token=" + Uri.EscapeDataString(token)),
                 new byte[0], "application/octet-stream", cfg.Chave, cfg.Token, 120000, out e);
-            if (dados == null) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", e ?? "download falhou"));
+            if (dados == null) return J.Obj(J.PB("ok", false), J.PS("erro", e ?? "download falhou"));
 
             string pasta = PastaRecebidos();
             // The name comes from the sender, so it is cleaned before being joined to the folder
             // path.
             string destino = CaminhoLivre(pasta, LimparNome(nome));
             try { File.WriteAllBytes(destino, dados); }
-            catch (Exception ex) { return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", ex.Message)); }
+            catch (Exception ex) { return J.Obj(J.PB("ok", false), J.PS("erro", ex.Message)); }
 
-            MonitorPC.Program.Balao("Arquivo recebido", "O suporte enviou \"" + Path.GetFileName(destino) +
+            Program.Balao("Arquivo recebido", "O suporte enviou \"" + Path.GetFileName(destino) +
                 "\". Foi salvo na Area de Trabalho, na pasta MonitorPC-Recebidos.");
-            return Jw.Obj(Jw.PB("ok", true), Jw.PS("nome", Path.GetFileName(destino)), Jw.PN("tam", dados.Length));
+            return J.Obj(J.PB("ok", true), J.PS("nome", Path.GetFileName(destino)), J.PN("tam", dados.Length));
         }
 
         // ---- o suporte pediu um arquivo deste PC ----
@@ -56,8 +53,8 @@ namespace MonitorPC
         // e manda para o servidor, que repassa ao navegador
         public static string Enviar(string token)
         {
-            var cfg = MonitorPC.Agente.Cfg;
-            if (String.IsNullOrEmpty(token)) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "sem token"));
+            var cfg = Agente.Cfg;
+            if (String.IsNullOrEmpty(token)) return J.Obj(J.PB("ok", false), J.PS("erro", "sem token"));
             // The dialog has to be shown on the UI thread. Cancel comes back as null, a failure as
             // the exception.
             object r = Remoto.RodarNaUI(new Func<object>(delegate
@@ -73,10 +70,10 @@ namespace MonitorPC
                 }
                 catch (Exception ex) { return ex; }
             }), new object[0]);
-            if (r is Exception) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", ((Exception)r).Message));
+            if (r is Exception) return J.Obj(J.PB("ok", false), J.PS("erro", ((Exception)r).Message));
             string caminho = r as string;
             // Cancel is flagged separately so the caller can tell it apart from a real error.
-            if (String.IsNullOrEmpty(caminho)) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "cancelado"), Jw.PB("cancelado", true));
+            if (String.IsNullOrEmpty(caminho)) return J.Obj(J.PB("ok", false), J.PS("erro", "cancelado"), J.PB("cancelado", true));
 
             byte[] dados;
             FileInfo fi;
@@ -85,17 +82,17 @@ namespace MonitorPC
                 fi = new FileInfo(caminho);
                 // The size is checked before reading, so an oversized file is never loaded into
                 // memory.
-                if (fi.Length > Limite) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "Arquivo maior que 50 MB."));
+                if (fi.Length > Limite) return J.Obj(J.PB("ok", false), J.PS("erro", "Arquivo maior que 50 MB."));
                 dados = File.ReadAllBytes(caminho);
             }
-            catch (Exception ex) { return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", ex.Message)); }
+            catch (Exception ex) { return J.Obj(J.PB("ok", false), J.PS("erro", ex.Message)); }
 
             string e;
             string url = cfg.Url("/api/agente/arquivo/subir?token=" + Uri.EscapeDataString(token) +
                 "&nome=" + Uri.EscapeDataString(Path.GetFileName(caminho)));
             byte[] ok = HttpMini.Post(url, dados, "application/octet-stream", cfg.Chave, cfg.Token, 120000, out e);
-            if (ok == null) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", e ?? "envio falhou"));
-            return Jw.Obj(Jw.PB("ok", true), Jw.PS("nome", Path.GetFileName(caminho)), Jw.PN("tam", dados.Length));
+            if (ok == null) return J.Obj(J.PB("ok", false), J.PS("erro", e ?? "envio falhou"));
+            return J.Obj(J.PB("ok", true), J.PS("nome", Path.GetFileName(caminho)), J.PN("tam", dados.Length));
         }
 
         static string LimparNome(string nome)
