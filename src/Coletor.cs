@@ -25,7 +25,7 @@ namespace MonitorPC
         public string LhmErro;
         // Leitura direta do Windows: funciona sem driver e sem Admin.
         public InfoWindows Win = new InfoWindows();
-        private System.Collections.Generic.List<PerformanceCounter> _pcCores = new System.Collections.Generic.List<PerformanceCounter>();
+        private List<PerformanceCounter> _pcCores = new List<PerformanceCounter>();
         private PerformanceCounter _pcTotal, _pcPerf;
         private volatile string _json = "{\"pronto\":false}";
         public DateTime UltimoAcesso = DateTime.UtcNow;
@@ -307,7 +307,7 @@ namespace MonitorPC
         }
 
         // Lê Win32_DiskDrive + MSFT_PhysicalDisk + Win32_LogicalDisk e relaciona.
-        private System.Collections.Generic.List<DiscoWmi> LerDiscosWmi()
+        private List<DiscoWmi> LerDiscosWmi()
         {
             var lista = new List<DiscoWmi>();
             var drv = Wmi.Cim("SELECT Index,Model,SerialNumber,FirmwareRevision,InterfaceType,Size,Partitions,MediaType,DeviceID FROM Win32_DiskDrive");
@@ -422,7 +422,7 @@ namespace MonitorPC
             }
         }
 
-        private System.Collections.Generic.List<HwInfo> LerHardware()
+        private List<HwInfo> LerHardware()
         {
             var resultado = new List<HwInfo>();
             if (!LhmOk || _computer == null) return resultado;
@@ -737,7 +737,7 @@ namespace MonitorPC
             sens.AddRange(SensoresDoWindows());
 
             return J.Obj(J.PB("pronto", true),
-                J.PS("edicao", "pro"), J.PS("nomePrograma", "MonitorPC Remoto"), J.PS("timestamp", DateTime.Now.ToString("o")),
+                J.PS("edicao", Program.Edicao), J.PS("nomePrograma", Program.Nome), J.PS("timestamp", DateTime.Now.ToString("o")),
                 J.PB("admin", Program.IsAdmin),
                 J.P("maquina", maquina), J.P("diagnostico", diag),
                 J.P("cpu", cpuJson), J.P("gpus", gpuJson), J.P("ram", ramJson), J.P("placaMae", moboJson),
@@ -745,7 +745,7 @@ namespace MonitorPC
                 // Monitor do Estresse: não é sensor — é o estado calculado a partir dos sensores
                 J.P("estresse", Estresse.Json()),
                 // Modo Gamer: a página do cliente usa este booleano para trocar o botão Ligar/Restaurar.
-                J.PB("modoGamerAtivo", System.IO.File.Exists(Gamer.ArqBackup)),
+                J.PB("modoGamerAtivo", File.Exists(Gamer.ArqBackup)),
                 J.P("perguntasGamer", Gamer.Perguntas()),
                 J.P("sensores", J.Arr(sens)));
         }
@@ -1077,7 +1077,7 @@ namespace MonitorPC
             // An NVMe interface upgrades the type to "SSD NVMe" only when it was "SSD" or unknown.
             if (w != null && string.Equals(w.Interface, "NVMe", StringComparison.OrdinalIgnoreCase)) { if (tipo == "SSD" || tipo == null) tipo = "SSD NVMe"; }
             return J.Obj(J.PS("nome", nome),
-                J.PN("indice", d != null && d.Index >= 0 ? (double?)d.Index : (w != null && w.Indice >= 0 ? (double?)w.Indice : (double?)null)),
+                J.PN("indice", d != null && d.Index >= 0 ? (double?)d.Index : (w != null && w.Indice >= 0 ? (double?)w.Indice : null)),
                 J.PS("tipo", tipo), J.PS("interface", w != null ? w.Interface : null), J.PS("serial", w != null ? w.Serial : null), J.PS("firmware", w != null ? w.Firmware : null), J.PN("tamanhoGB", w != null ? w.TamanhoGB : null), J.PS("estado", estado), J.P("motivos", J.Arr(Enumerable.Select(motivos, m => J.Str(m)))), J.PS("saudeWindows", w != null ? w.Saude : null), J.P("falhaPrevista", (w != null && w.FalhaPrevista.HasValue) ? (w.FalhaPrevista.Value ? "true" : "false") : "null"),
                 SenJson("temperatura", temp, null, null),
                 J.PN("vidaRestantePct", vida), J.PN("spareDisponivelPct", V(sobr)), J.PN("espacoUsadoPct", V(usado)),
