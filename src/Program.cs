@@ -90,8 +90,7 @@ namespace MonitorPC
             IsAdmin = VerificarAdmin();
             PastaDados = EscolherPastaDados();
             bool primeira;
-            string nomeMutex = MUTEX;
-            _mutex = new Mutex(true, nomeMutex, out primeira);
+            _mutex = new Mutex(true, MUTEX, out primeira);
             if (!primeira && viaElevacao)
             {
                 // A relaunch through "--elevado" can start while the previous instance still holds
@@ -306,7 +305,7 @@ namespace MonitorPC
             cm.Items.Add("Abrir painel", null, delegate { AbrirNavegador(Port); });
             cm.Items.Add("Copiar endereço do painel", null, delegate { try { Clipboard.SetText("http://127.0.0.1:" + Port + "/"); } catch{} });
             cm.Items.Add("Situacao do suporte remoto", null, delegate {
-                System.Windows.Forms.MessageBox.Show(Agente.Descricao() + (Remoto.Ativo ? "\r\nSessao remota ATIVA (" + Remoto.Modo + ") com " + Remoto.Tecnico + "." : ""), Nome, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                MessageBox.Show(Agente.Descricao() + (Remoto.Ativo ? "\r\nSessao remota ATIVA (" + Remoto.Modo + ") com " + Remoto.Tecnico + "." : ""), Nome, MessageBoxButtons.OK, MessageBoxIcon.Information);
             });
             cm.Items.Add("Encerrar sessao remota agora", null, delegate { Remoto.Parar("Sessao encerrada pelo usuario do computador."); });
             cm.Items.Add(new ToolStripSeparator());
