@@ -40,8 +40,6 @@ namespace MonitorPC.Tests
             return c;
         }
 
-        static dynamic Json(string s) { return new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(s); }
-
         [Fact]
         public void AgenteAbreOPainelNaPrimeiraPortaLivreEGravaAPorta()
         {
@@ -69,7 +67,7 @@ namespace MonitorPC.Tests
                     if (json.Contains("\"pronto\":true")) break;
                     Thread.Sleep(200);
                 }
-                Assert.Equal("Intel Core i5-10400", (string)Json(json)["cpu"]["nome"]);
+                Assert.Equal("Intel Core i5-10400", (string)Apoio.Json(json)["cpu"]["nome"]);
                 // Nenhuma outra origem lê as respostas, e sem o cabeçalho do painel a API não age.
                 Assert.Null(painel.ResponseHeaders["Access-Control-Allow-Origin"]);
                 var recusa = Assert.Throws<WebException>(() => new WebClient().UploadString("http://127.0.0.1:" + porta + "/api/config", "{}"));
@@ -88,7 +86,7 @@ namespace MonitorPC.Tests
         public void SensoresVemDaEntradaEMudamComEla()
         {
             Coletar(File.ReadAllText(Path.Combine(Amostra, "sensores.txt")), File.ReadAllText(Path.Combine(Amostra, "wmi.txt")));
-            var d = Json(Apoio.Get("/api/sensores", "aba=discos"));
+            var d = Apoio.Json(Apoio.Get("/api/sensores", "aba=discos"));
             Assert.Equal(52, d["cpu"]["temperatura"]["valor"]);
             Assert.Equal("NVIDIA GeForce GTX 1660", d["gpus"][0]["nome"]);
             Assert.Equal(39.2m, d["ram"]["usoPct"]);
@@ -104,7 +102,7 @@ namespace MonitorPC.Tests
 
             Sensores(File.ReadAllText(Path.Combine(Amostra, "sensores.txt")).Replace("CPU Package | 52", "CPU Package | 61"));
             Program.Col.Atualizar();
-            Assert.Equal(61, Json(Apoio.Get("/api/sensores"))["cpu"]["temperatura"]["valor"]);
+            Assert.Equal(61, Apoio.Json(Apoio.Get("/api/sensores"))["cpu"]["temperatura"]["valor"]);
         }
 
         [Fact]
@@ -129,7 +127,7 @@ namespace MonitorPC.Tests
         static dynamic Itens(string sensores, string wmi = WmiDesktop)
         {
             Coletar(sensores, wmi);
-            return Json(Program.Col.ResumoJson)["itens"];
+            return Apoio.Json(Program.Col.ResumoJson)["itens"];
         }
 
         static dynamic Item(dynamic itens, string area, string inicio)
@@ -205,7 +203,7 @@ namespace MonitorPC.Tests
             Evento("Ntfs", EventLogEntryType.Warning, 140);             // aviso de NTFS não é erro de disco
             Evento("Qualquer", EventLogEntryType.Warning, 1);           // aviso de fonte sem interesse: ignorado
             var itens = Itens("");
-            var ev = Json(Program.Col.EventosJson);
+            var ev = Apoio.Json(Program.Col.EventosJson);
             Assert.True(ev["errosDisco"] >= 1);
             Assert.True(ev["desligamentosInesperados"] >= 1);
             Assert.True(ev["outrosErros"] >= 1);
