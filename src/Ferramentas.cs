@@ -334,7 +334,7 @@ namespace MonitorPC
         }
 
         // ------------------------------------------------------------- comandos do Windows
-        // Roda os comandos em sequência e devolve o código do último.
+        // Roda os comandos em sequência; o resultado traz o código do último.
         private static void Comando(string tipo, string titulo, params string[] exeArgs)
         {
             int codigo = 0, passos = exeArgs.Length / 2;
